@@ -108,9 +108,10 @@ namespace Internettest
                     return;
                 }
 
-                // Stored rounded to whole units, e.g. 50.6 becomes 51, while the confirmation
-                // below shows the unrounded 50.6.
-                Instellingen.Zet("Abonnement", Math.Round(waarde));
+                // Stored rounded to whole units, e.g. 50.6 becomes 51, and the confirmation
+                // below shows the stored 51.
+                waarde = Math.Round(waarde);
+                Instellingen.Zet("Abonnement", waarde);
 
                 Melding.Info(eigenaar, waarde > 0 ? Teksten.T("SubSaved", Uitleg.Getal(waarde)) : Teksten.T("SubCleared"));
             }
