@@ -19,63 +19,39 @@ using System.Web.Script.Serialization;
 
 namespace Internettest.Stubs
 {
-    sealed class Testserver
+    static class Testserver
     {
-        public double Mbit;
-        public int Ms;
-        public bool Druk;
-        readonly HttpListener luisteraar = new HttpListener();
+        static double mbit;
+        static int ms;
+        static bool druk;
 
         static void Main(string[] args)
         {
-            var server = new Testserver();
             for (int i = 1; i < args.Length; i++)
             {
-                if (args[i] == "--mbit") server.Mbit = double.Parse(args[++i], CultureInfo.InvariantCulture);
-                else if (args[i] == "--ms") server.Ms = int.Parse(args[++i], CultureInfo.InvariantCulture);
-                else if (args[i] == "--druk") server.Druk = true;
+                if (args[i] == "--mbit") mbit = double.Parse(args[++i], CultureInfo.InvariantCulture);
+                else if (args[i] == "--ms") ms = int.Parse(args[++i], CultureInfo.InvariantCulture);
+                else if (args[i] == "--druk") druk = true;
             }
-            server.Start(int.Parse(args[0], CultureInfo.InvariantCulture));
-            Console.WriteLine("Testserver op http://127.0.0.1:" + args[0] + "/");
-            Thread.Sleep(Timeout.Infinite);
-        }
-
-        public void Start(int poort)
-        {
-            luisteraar.Prefixes.Add("http://127.0.0.1:" + poort + "/");
+            var luisteraar = new HttpListener();
+            luisteraar.Prefixes.Add("http://127.0.0.1:" + int.Parse(args[0], CultureInfo.InvariantCulture) + "/");
             luisteraar.Start();
-            new Thread(Luister) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            luisteraar.Close();
-        }
-
-        void Luister()
-        {
-            while (luisteraar.IsListening)
+            Console.WriteLine("Testserver op http://127.0.0.1:" + args[0] + "/");
+            while (true)
             {
-                try
-                {
-                    HttpListenerContext c = luisteraar.GetContext();
-                    ThreadPool.QueueUserWorkItem(delegate { Beantwoord(c); });
-                }
-                catch (Exception)
-                {
-                    // Gestopt.
-                }
+                HttpListenerContext c = luisteraar.GetContext();
+                ThreadPool.QueueUserWorkItem(delegate { Beantwoord(c); });
             }
         }
 
-        void Beantwoord(HttpListenerContext c)
+        static void Beantwoord(HttpListenerContext c)
         {
             HttpListenerResponse a = c.Response;
             try
             {
-                if (Ms > 0)
-                    Thread.Sleep(Ms);
-                if (Druk)
+                if (ms > 0)
+                    Thread.Sleep(ms);
+                if (druk)
                     a.StatusCode = 429;
                 else if (c.Request.Url.AbsolutePath == "/meta")
                 {
@@ -114,7 +90,7 @@ namespace Internettest.Stubs
 
         // Moves up to n bytes in pieces, each piece waiting until the pace allows it; a read that
         // returns 0 ends it.
-        void Verplaats(long n, Func<byte[], int, int> stap)
+        static void Verplaats(long n, Func<byte[], int, int> stap)
         {
             var b = new byte[16384];
             Stopwatch klok = Stopwatch.StartNew();
@@ -125,9 +101,9 @@ namespace Internettest.Stubs
                 if (stuk <= 0)
                     return;
                 gedaan += stuk;
-                if (Mbit > 0)
+                if (mbit > 0)
                 {
-                    double wacht = gedaan * 8 / (Mbit * 1000) - klok.Elapsed.TotalMilliseconds;
+                    double wacht = gedaan * 8 / (mbit * 1000) - klok.Elapsed.TotalMilliseconds;
                     if (wacht > 0)
                         Thread.Sleep((int)wacht);
                 }

@@ -268,7 +268,7 @@ namespace Internettest.Tests
 
                 Knop(h, T("BtnDelete"));
                 Assert.Equal(30, Geschiedenis.Lijst.Single().Download);
-                Assert.Equal(1, lijst.Items.Count);
+                Assert.Single(lijst.Items);
                 Assert.Equal(T("SayDeleted"), gezegd.Last());
 
                 var meldingen = new List<string>();
