@@ -111,18 +111,18 @@ namespace Internettest
             Stopwatch klok = Stopwatch.StartNew();
             double gemeld = 0;
             long klaar = 0, grootte = Kleinst;
+            Action<long> onderweg = n =>
+            {
+                double nu = klok.Elapsed.TotalSeconds;
+                if (nu - gemeld >= 0.5)
+                {
+                    gemeld = nu;
+                    Meld(f, nu / Duur, Mbit(klaar + n, nu));
+                }
+            };
             while (klok.Elapsed.TotalSeconds < Duur)
             {
                 double begin = klok.Elapsed.TotalSeconds;
-                Action<long> onderweg = n =>
-                {
-                    double nu = klok.Elapsed.TotalSeconds;
-                    if (nu - gemeld >= 0.5)
-                    {
-                        gemeld = nu;
-                        Meld(f, nu / Duur, Mbit(klaar + n, nu));
-                    }
-                };
                 if (f == Fase.Download)
                     Haal("/__down?bytes=" + grootte, onderweg);
                 else
