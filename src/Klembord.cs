@@ -13,9 +13,9 @@ namespace Internettest
             {
                 try
                 {
-                    // Bare \n becomes \r\n for Windows programs; text that already has \r\n would
-                    // become \r\r\n.
-                    Clipboard.SetText(tekst.Replace("\n", "\r\n"));
+                    // Every line ending becomes \r\n for Windows programs, also where the text
+                    // already has \r\n.
+                    Clipboard.SetText(tekst.Replace("\r\n", "\n").Replace("\n", "\r\n"));
                     return true;
                 }
                 catch (Exception)
