@@ -102,7 +102,7 @@ namespace Internettest
                 double waarde = 0;
                 // Empty text skips parsing and keeps waarde at 0, which clears the subscription.
                 if (tekst.Length > 0 &&
-                    (!double.TryParse(tekst, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out waarde) || waarde < 0 || waarde > 100000))
+                    (!double.TryParse(tekst, NumberStyles.Float, CultureInfo.InvariantCulture, out waarde) || waarde < 0 || waarde > 100000))
                 {
                     Melding.Fout(eigenaar, Teksten.T("SubWrong"));
                     return;

@@ -27,15 +27,15 @@ namespace Internettest
 
             foreach (object ding in rijen)
             {
-                var d = ding as System.Collections.Generic.Dictionary<string, object>;
+                var d = ding as Dictionary<string, object>;
                 if (d == null) continue;
 
                 object v;
                 var u = new Uitkomst();
 
-                System.DateTime tijd;
+                DateTime tijd;
                 // RoundtripKind keeps the Kind that the "o" format writes out in Bewaar.
-                if (d.TryGetValue("Tijd", out v) && v != null && System.DateTime.TryParse(v.ToString(), CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out tijd))
+                if (d.TryGetValue("Tijd", out v) && v != null && DateTime.TryParse(v.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out tijd))
                 {
                     u.Tijd = tijd;
                 }
@@ -68,10 +68,10 @@ namespace Internettest
         public static void Bewaar()
         {
             // Values rounded to 2 or 1 decimal, so loading again gives rounded numbers.
-            var rijen = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
+            var rijen = new List<Dictionary<string, object>>();
             foreach (Uitkomst u in Lijst)
             {
-                rijen.Add(new System.Collections.Generic.Dictionary<string, object>
+                rijen.Add(new Dictionary<string, object>
                 {
                     { "Tijd", u.Tijd.ToString("o", CultureInfo.InvariantCulture) },
                     { "Download", Math.Round(u.Download, 2) },

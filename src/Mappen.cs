@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace Internettest
 {
