@@ -78,7 +78,7 @@ namespace Internettest
             // Samples per tone, e.g. 0.07 s at 22050 Hz gives 1543.
             int n = (int)(rate * duur);
             var pcm = new byte[frequenties.Length * n * 2];
-            int i2 = 0;
+            int plek = 0;
             for (int k = 0; k < frequenties.Length; k++)
             {
                 for (int i = 0; i < n; i++)
@@ -94,8 +94,8 @@ namespace Internettest
                     // Volume stays at or below 0.35, so the value always fits in a short; stored
                     // little-endian below.
                     short s = (short)(v * 32767);
-                    pcm[i2++] = (byte)(s & 0xFF);
-                    pcm[i2++] = (byte)((s >> 8) & 0xFF);
+                    pcm[plek++] = (byte)(s & 0xFF);
+                    pcm[plek++] = (byte)((s >> 8) & 0xFF);
                 }
             }
             return Wav(pcm, rate);

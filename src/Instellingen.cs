@@ -20,8 +20,8 @@ namespace Internettest
             {
                 // A BOM with the UTF-8 text after it; the BOM is written once by hand because
                 // GetBytes never adds one.
-                var zkm = new UTF8Encoding(true).GetPreamble();
-                fs.Write(zkm, 0, zkm.Length);
+                var bom = new UTF8Encoding(true).GetPreamble();
+                fs.Write(bom, 0, bom.Length);
                 byte[] data = new UTF8Encoding(false).GetBytes(tekst);
                 fs.Write(data, 0, data.Length);
                 // Flush(true) forces the bytes to disk before the swap, so the replacement never
