@@ -42,11 +42,11 @@ namespace Internettest
                 Padding = new Padding(6),
                 TabIndex = 1
             };
-            knoppen.Controls.Add(Knop("BtnShow", new Action(Bekijk)));
-            knoppen.Controls.Add(Knop("BtnCopyItem", new Action(Kopieer)));
-            knoppen.Controls.Add(Knop("BtnDelete", new Action(Verwijder)));
-            knoppen.Controls.Add(Knop("BtnClearAll", new Action(WisAlles)));
-            Button sluiten = Knop("BtnClose", new Action(Close));
+            knoppen.Controls.Add(Knop("BtnShow", Bekijk));
+            knoppen.Controls.Add(Knop("BtnCopyItem", Kopieer));
+            knoppen.Controls.Add(Knop("BtnDelete", Verwijder));
+            knoppen.Controls.Add(Knop("BtnClearAll", WisAlles));
+            Button sluiten = Knop("BtnClose", Close);
             knoppen.Controls.Add(sluiten);
             CancelButton = sluiten;
 

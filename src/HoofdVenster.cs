@@ -320,9 +320,10 @@ namespace Internettest
                 // The connect phase is shown but gets no sound or speech, since the start was
                 // already announced.
                 if (f != Fase.Verbinden)
+                {
                     Geluidjes.Speel(Geluid.Stap);
-                if (f != Fase.Verbinden)
                     Spraak.Zeg(tekst);
+                }
                 // Resetting the timer on a phase change keeps an interim figure from being spoken
                 // right after the phase name.
                 laatstVoorgelezen = DateTime.Now;
